@@ -1,10 +1,14 @@
 using System;
 using System.Diagnostics;
+using System.Data;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Web.Http;
 using GSF.Data;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LSCVSReport.Tests
@@ -70,12 +74,15 @@ namespace LSCVSReport.Tests
             }
         }
 
-        protected HttpResponseMessage Send(string method, string path, string json = null, string user = null)
+        /// <summary>
+        /// Sends the body as JSON, with the Basic credentials of the user, whose password is its name.
+        /// </summary>
+        protected HttpResponseMessage Send(string method, string path, object body = null, string user = null)
         {
             HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), "http://localhost/api/LSCVS/" + path);
 
-            if (json != null)
-                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            if (body != null)
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
             if (user != null)
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + user)));
@@ -84,9 +91,27 @@ namespace LSCVSReport.Tests
                 return invoker.SendAsync(request, System.Threading.CancellationToken.None).Result;
         }
 
-        protected string Read(HttpResponseMessage response)
+        protected static JToken Read(HttpResponseMessage response)
         {
-            return response.Content.ReadAsStringAsync().Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return JToken.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        protected static DataTable Query(string sql, params object[] args)
+        {
+            using (AdoDataConnection connection = new AdoDataConnection("systemSettings"))
+                return connection.RetrieveData(sql, args);
+        }
+
+        protected static void Execute(string settingsCategory, string sql, params object[] args)
+        {
+            using (AdoDataConnection connection = new AdoDataConnection(settingsCategory))
+                connection.ExecuteNonQuery(sql, args);
+        }
+
+        protected static object Filter(string fieldName, string op, string searchText)
+        {
+            return new { FieldName = fieldName, Operator = op, SearchText = searchText };
         }
     }
 }

@@ -668,7 +668,7 @@ namespace LSCVSReport.Controllers
             foreach (Search search in filters.Where(item => item.FieldName == "StartTime" && !operators.Contains(item.Operator)))
             {
                 string time = search.SearchText;
-                string date = DateTime.Today.ToString("dd-MM-yyyy");
+                string date = DateTime.Today.ToString("yyyy-MM-dd");
                 filterStrings.Add(string.Format("[{0}] {1} '{2} {3}'", FieldName, SafeOperator(search.Operator), date, EscapeSqlString(time))); ;
             }
 

@@ -488,13 +488,13 @@ namespace LSCVSReport.Controllers
         {
             List<string> whereExpressions = new List<string>();
             whereExpressions.AddRange(filters.Where(item => item.FieldName == "LSCVSCause").Select(item => { return ProcessLSCVSCauseQuery(item.SearchText, item.Operator); }));
-            whereExpressions.AddRange(filters.Where(item => item.FieldName == "Description").Select(item => { return ProcessStringQuery(item.SearchText, "GENERIC_INTERRUPT.STATION", item.Operator); }));
-            whereExpressions.AddRange(filters.Where(item => item.FieldName == "ITOACause").Select(item => { return ProcessStringQuery(item.SearchText, "GENERIC_INTERRUPT.INITIATING_CAUSE_CODE", item.Operator); }));
+            whereExpressions.AddRange(filters.Where(item => item.FieldName == "Description").Select(item => { return ProcessStringQuery(item.SearchText, "GENERIC_INTERRUPT].[STATION", item.Operator); }));
+            whereExpressions.AddRange(filters.Where(item => item.FieldName == "ITOACause").Select(item => { return ProcessStringQuery(item.SearchText, "GENERIC_INTERRUPT].[INITIATING_CAUSE_CODE", item.Operator); }));
             // Every outage event has the same fixed owner, so this filter compares that literal.
             // It matches all outage rows or none, and the field is left unbracketed because it is
             // a literal.
             whereExpressions.AddRange(filters.Where(item => item.FieldName == "Owner").Select(item => { return ProcessStringQuery(item.SearchText, "'CYREVO'", item.Operator, false); }));
-            whereExpressions.AddRange(filters.Where(item => item.FieldName == "Voltage").Select(item => { return ProcessNumberQuery(item.SearchText, "INTERRUPT_EQUIP.VOLTAGE", item.Operator); }));
+            whereExpressions.AddRange(filters.Where(item => item.FieldName == "Voltage").Select(item => { return ProcessNumberQuery(item.SearchText, "INTERRUPT_EQUIP].[VOLTAGE", item.Operator); }));
             whereExpressions.AddRange(ProcessDateTimeFilters(filters.Where(item => item.FieldName == "StartDate" || item.FieldName == "StartTime"), "SCHED_START_DATE"));
             return whereExpressions;
         }
@@ -578,7 +578,7 @@ namespace LSCVSReport.Controllers
             foreach (Search timeFilter in filters.Where(item => item.FieldName == "StartTime" && !operators.Contains(item.Operator)))
             {
                 string searchTime = timeFilter.SearchText;
-                string searchDate = System.DateTime.Today.ToString("dd-MM-yyyy");
+                string searchDate = System.DateTime.Today.ToString("yyyy-MM-dd");
                 whereExpressions.Add($"[{FieldName}] {SanitizeOperator(timeFilter.Operator)} '{searchDate} {EscapeValue(searchTime)}'");
             }
 
