@@ -4,7 +4,9 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
+using System.Threading;
 using System.Web.Http;
 using GSF.Data;
 using Newtonsoft.Json;
@@ -85,10 +87,10 @@ namespace LSCVSReport.Tests
                 request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
             if (user != null)
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + user)));
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + user)));
 
             using (HttpMessageInvoker invoker = new HttpMessageInvoker(m_server, false))
-                return invoker.SendAsync(request, System.Threading.CancellationToken.None).Result;
+                return invoker.SendAsync(request, CancellationToken.None).Result;
         }
 
         protected static JToken Read(HttpResponseMessage response)
