@@ -3,7 +3,6 @@ namespace SystemCenter.Model
 {
     public class LSCVSAccount
     {
-        public int ID { get; set; }
         public int CustomerID { get; set; }
         public string AccountID { get; set; }
         public string ChannelID { get; set; }
