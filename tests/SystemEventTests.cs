@@ -46,10 +46,12 @@ namespace LSCVSReport.Tests
         [InlineData("StartTime", false, "1003,2,1002,1,1001")]
         [InlineData("Voltage", true, "1003,1,1002,2,1001")]
         [InlineData("Description", false, "1001,1002,1003,2,1")]
+        [InlineData("LSCVSCause", true, "1,1002,1003,2,1001")]
         public void Search_MergesManualAndOutageEventsInOrder(string orderBy, bool ascending, string expected)
         {
             AddEvent("2021-04-01", "10:00:00", "Breaker 69 test", 69);
-            AddEvent("2021-06-01", "09:30:00", "Cap bank switch", 138);
+            AddEvent("2021-06-01", "09:30:00", "Cap bank switch", 138, "Animal");
+            Send("POST", "SystemEvent/UpdateCause", new { ID = 1001, IsITOA = true, LSCVSCause = "Lightning" }, "engineer");
 
             Assert.Equal(expected, IDs(orderBy, ascending));
         }
@@ -166,6 +168,7 @@ namespace LSCVSReport.Tests
             Assert.Equal("1001," + id, IDs("StartTime", true, Filter("LSCVSCause", "IN", "(Lightning,Switching)")));
             Assert.Equal(id + ",1002,1003", IDs("StartTime", true, Filter("LSCVSCause", "NOT IN", "(Lightning)")));
             Assert.Equal("", IDs("StartTime", true, Filter("LSCVSCause", "IN", "(Animal)")));
+            Assert.Equal("1001," + id + ",1002,1003", IDs("StartTime", true, Filter("LSCVSCause", "NOT IN", "(Animal)")));
         }
 
         [Fact]

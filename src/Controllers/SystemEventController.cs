@@ -470,17 +470,17 @@ namespace LSCVSReport.Controllers
 
 
         /// <summary>
-        /// Events without a cause sort after events that have one. When the arguments are swapped
-        /// for a descending sort, they sort first instead.
+        /// Events without a cause sort before events that have one, as SQL orders nulls. When the
+        /// arguments are swapped for a descending sort, they sort last instead.
         /// </summary>
         private int CompareLSCVSCause(SystemEvent a, SystemEvent b)
         {
             if (a.LSCVSCause == null && b.LSCVSCause == null)
                 return 0;
             if (a.LSCVSCause == null)
-                return 1;
-            if (b.LSCVSCause == null)
                 return -1;
+            if (b.LSCVSCause == null)
+                return 1;
             return a.LSCVSCause.CompareTo(b.LSCVSCause);
         }
 
@@ -618,11 +618,11 @@ namespace LSCVSReport.Controllers
                     ids.Add(Id.ToString());
                 }
             }
-            // No matching IDs would give an empty IN list, so a clause that matches nothing is
-            // returned instead.
+            // No matching IDs would give an empty IN list, so a clause that matches nothing, or
+            // for NOT IN everything, is returned instead.
             if(ids.Count() == 0)
             {
-                return "0 = 1";
+                return SanitizeOperator(Operator) == "NOT IN" ? "1 = 1" : "0 = 1";
             }
             SearchText = $"({string.Join(",", ids)})";
             return $"[APP_ID] {SanitizeOperator(Operator)} {SearchText}";
@@ -656,9 +656,9 @@ namespace LSCVSReport.Controllers
                     comparer = (a, b) => DateTime.Parse(a.StartDate + " " + a.StartTime).CompareTo(DateTime.Parse(b.StartDate + " " + b.StartTime)) * (ascending ? -1 : 1);
                     break;
                 case "LSCVSCause":
-                    // A null cause compares as "N/A" so that manual and database events without a
-                    // cause sort as one group here.
-                    comparer = (a, b) => (a.LSCVSCause??"N/A").CompareTo(b.LSCVSCause??"N/A") * (ascending ? -1 : 1);
+                    // A null cause compares lowest, as both lists order it, so that manual and
+                    // database events without a cause sort as one group here.
+                    comparer = (a, b) => string.Compare(a.LSCVSCause, b.LSCVSCause) * (ascending ? -1 : 1);
                     break;
                 case "Description":
                     comparer = (a, b) => a.Description.CompareTo(b.Description) * (ascending ? -1 : 1);
