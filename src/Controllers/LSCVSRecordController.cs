@@ -471,7 +471,6 @@ namespace LSCVSReport.Controllers
             {
                 if (GetAuthCheck())
                 {
-                    IEnumerable<JObject> waveforms = XDAAPIHelper.GetAll<JObject>($"api/LSCVS/WaveformData/I/{openXDAID}").Result;
                     return Ok(XDAAPIHelper.GetAll<JObject>($"api/LSCVS/WaveformData/I/{openXDAID}").Result);
                 }
 
@@ -575,8 +574,6 @@ namespace LSCVSReport.Controllers
             string sortField = sort;
             if (sortField == "StartTime")
                 sortField = "StartDate";
-            if (sortField == "StartTime")
-                sortField = "StartDate";
             // Only letters, digits and underscores are allowed through, because the sort field is
             // placed straight into the ORDER BY text. A null or non-matching value falls back to
             // DefaultSort.
@@ -669,7 +666,7 @@ namespace LSCVSReport.Controllers
             {
                 string time = search.SearchText;
                 string date = DateTime.Today.ToString("yyyy-MM-dd");
-                filterStrings.Add(string.Format("[{0}] {1} '{2} {3}'", FieldName, SafeOperator(search.Operator), date, EscapeSqlString(time))); ;
+                filterStrings.Add(string.Format("[{0}] {1} '{2} {3}'", FieldName, SafeOperator(search.Operator), date, EscapeSqlString(time)));
             }
 
             // When neither a date nor a time is given, a floor of 1/1/2020 is always applied. This
