@@ -594,7 +594,7 @@ namespace LSCVSReport.Controllers
         {
             // Parentheses are removed and the text is split on commas, so "(A,B)" becomes
             // ('A','B'). The result is meant for IN and NOT IN.
-            List<string> causes = SearchText.Replace("(", "").Replace(")", "").Split(',').ToList().Select(t => $"'{EscapeValue(t)}'").ToList();
+            List<string> causes = SearchText.Replace("(", "").Replace(")", "").Split(',').Select(t => $"'{EscapeValue(t)}'").ToList();
             SearchText = $"({string.Join(",", causes)})";
             return $"[{FieldName}] {SanitizeOperator(Operator)} {SearchText}";
         }
@@ -610,12 +610,11 @@ namespace LSCVSReport.Controllers
             List<string> ids = new List<string>();
             using (AdoDataConnection connection = new AdoDataConnection(Connection))
             {
-                causes = causes.ToList().Select(t => $"'{EscapeValue(t)}'").ToArray();            
+                causes = causes.Select(t => $"'{EscapeValue(t)}'").ToArray();            
                 DataTable table = connection.RetrieveData($"SELECT ID FROM LSCVSCauseITOA WHERE Cause IN ({string.Join(",", causes)})");
                 foreach (DataRow row in table.Rows)
                 {
-                    int Id = row.Field<int>("ID");
-                    ids.Add(Id.ToString());
+                    ids.Add(row.Field<int>("ID").ToString());
                 }
             }
             // No matching IDs would give an empty IN list, so a clause that matches nothing, or
